@@ -1,0 +1,6 @@
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+
+namespace BluetoothStereoLock;
+public partial class App:Application{protected override void OnStartup(StartupEventArgs e){base.OnStartup(e);var diag=Array.FindIndex(e.Args,x=>x.Equals("--diagnose",StringComparison.OrdinalIgnoreCase));if(diag>=0&&diag+1<e.Args.Length){var inventory=new DeviceManager().Discover();File.WriteAllText(e.Args[diag+1],JsonSerializer.Serialize(inventory,new JsonSerializerOptions{WriteIndented=true}));Shutdown();return;}var shot=Array.FindIndex(e.Args,x=>x.Equals("--screenshot",StringComparison.OrdinalIgnoreCase));if(shot>=0&&shot+1<e.Args.Length){var window=new MainWindow(false){Width=520,Height=650};window.Measure(new Size(520,650));window.Arrange(new Rect(0,0,520,650));window.UpdateLayout();var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap(520,650,96,96,System.Windows.Media.PixelFormats.Pbgra32);bitmap.Render(window);var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using var s=File.Create(e.Args[shot+1]);encoder.Save(s);Shutdown();return;}var main=new MainWindow(e.Args.Contains("--tray",StringComparer.OrdinalIgnoreCase));MainWindow=main;if(!e.Args.Contains("--tray",StringComparer.OrdinalIgnoreCase)){main.Show();}}}
