@@ -64,8 +64,8 @@ public partial class MainWindow : Window
     {
         // MinimizeToTray is cleared before shutdown so the Closing handler does not cancel the
         // close and hide the window instead.
-        settings.MinimizeToTray = false;
         store.Save(settings);
+        settings.MinimizeToTray = false;
         tray.Dispose();
         Application.Current.Shutdown();
     }
