@@ -19,8 +19,8 @@ internal static class TestEnvironment
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>A device table line in the stand-in's columns; an empty value is a missing property.</summary>
-    internal static string Device(string id, string name, string service, string driver, string address, Guid container, string serviceGuid, string state, string deviceClass = "MEDIA") =>
-        string.Join('\t', id, name, deviceClass, service, driver, address, container.ToString("D"), serviceGuid, state);
+    private static string Device(string id, string name, string service, string driver, string address, Guid container, string serviceGuid, string state) =>
+        string.Join('\t', id, name, "MEDIA", service, driver, address, container.ToString("D"), serviceGuid, state);
     internal static string Hfp(string name, string address, Guid container, string state = "started") =>
         Device(@"BTHHFENUM\BthHFPAudio\8&" + name.Replace(" ", ""), name + " Hands-Free", "BthHFAud", "microsoft_bluetooth_hfp.inf", address, container, HfpGuid, state);
     internal static string A2dp(string name, string address, Guid container, string state = "started") =>
