@@ -167,10 +167,7 @@ int SetupDiGetDevicePropertyW(void *set, devinfo_data *data, const devpropkey *k
     *type = DEVPROP_TYPE_STRING;
     *required = utf16(value, NULL) * sizeof(wchar16);
     if (!buffer || size < *required) return 0;
-    wchar16 *text = malloc(*required);
-    utf16(value, text);
-    memcpy(buffer, text, *required);
-    free(text);
+    utf16(value, (wchar16 *)buffer);
     return 1;
 }
 
