@@ -22,10 +22,10 @@ public sealed class DeviceManager{
  /// </summary>
  public static bool IsEnabled(string id){if(CM_Locate_DevNodeW(out var inst,id,0)!=0)return false;return CM_Get_DevNode_Status(out var status,out var problem,inst,0)==0&&(status&0x08)!=0&&problem!=0x16;}
  /// <summary>
- /// Disable passes flag 0x00000002 while enable passes none. Result 51 is reported as missing
- /// administrator rights, and every other nonzero result gets the generic message.
+ /// Disable passes CM_DISABLE_PERSIST (0x00000008) while enable passes none. Result 51 is reported
+ /// as missing administrator rights, and every other nonzero result gets the generic message.
  /// </summary>
- public static void SetEnabled(string id,bool enabled){var loc=CM_Locate_DevNodeW(out var inst,id,0);if(loc!=0)throw new InvalidOperationException("The headset is not currently available. Power it on and try again. "+Error(loc));var result=enabled?CM_Enable_DevNode(inst,0):CM_Disable_DevNode(inst,0x00000002);if(result is not 0)throw new InvalidOperationException((result==51?"Administrator permission is required. ":"Windows could not change the Hands-Free device. ")+Error(result));}
+ public static void SetEnabled(string id,bool enabled){var loc=CM_Locate_DevNodeW(out var inst,id,0);if(loc!=0)throw new InvalidOperationException("The headset is not currently available. Power it on and try again. "+Error(loc));var result=enabled?CM_Enable_DevNode(inst,0):CM_Disable_DevNode(inst,CM_DISABLE_PERSIST);if(result is not 0)throw new InvalidOperationException((result==51?"Administrator permission is required. ":"Windows could not change the Hands-Free device. ")+Error(result));}
  /// <summary>
  /// Every check must pass before a node is offered for disabling: class, service, inbox driver,
  /// Hands-Free GUID, a non-blank address and the BTHHFENUM id prefix. Loosening any of them widens

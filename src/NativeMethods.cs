@@ -16,7 +16,7 @@ internal static class NativeMethods
     /// With this flag, CM_Disable_DevNode keeps the device disabled across reboots and reconnects,
     /// not just until the next restart.
     /// </summary>
-    internal const uint CM_DISABLE_PERSIST = 0x00000002;
+    internal const uint CM_DISABLE_PERSIST = 0x00000008;
     internal const uint DN_STARTED = 0x00000008;
     /// <summary>
     /// Devnode problem code for a device disabled by the user or by software. Callers compare it to

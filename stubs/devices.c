@@ -9,7 +9,7 @@
 #include <string.h>
 
 enum { ID, NAME, CLASS, SERVICE, DRIVER, ADDRESS, CONTAINER, SERVICE_GUID, STATE, COLUMNS };
-enum { CR_SUCCESS = 0, CR_NO_SUCH_DEVNODE = 0x0D, CR_ACCESS_DENIED = 51, DN_STARTED = 0x08, CM_PROB_DISABLED = 0x16 };
+enum { CR_SUCCESS = 0, CR_NO_SUCH_DEVNODE = 0x0D, CR_ACCESS_DENIED = 51, DN_STARTED = 0x08, CM_PROB_DISABLED = 0x16, CM_DISABLE_PERSIST = 0x08 };
 enum { DEVPROP_TYPE_GUID = 0x0D, DEVPROP_TYPE_STRING = 0x12 };
 
 typedef uint16_t wchar16;
@@ -196,7 +196,7 @@ uint32_t CM_Get_DevNode_Status(uint32_t *status, uint32_t *problem, uint32_t dev
     if (!load(&t)) return result;
     const char **device = row(&t, dev_inst);
     if (device && !strcmp(device[STATE], "started")) { *status = DN_STARTED; *problem = 0; result = CR_SUCCESS; }
-    else if (device && !strcmp(device[STATE], "disabled")) { *status = 0; *problem = CM_PROB_DISABLED; result = CR_SUCCESS; }
+    else if (device && !strncmp(device[STATE], "disabled", 8)) { *status = 0; *problem = CM_PROB_DISABLED; result = CR_SUCCESS; }
     unload(&t);
     return result;
 }
@@ -215,6 +215,8 @@ static uint32_t set_state(uint32_t dev_inst, const char *state)
     return result;
 }
 
-uint32_t CM_Disable_DevNode(uint32_t dev_inst, uint32_t flags) { return set_state(dev_inst, "disabled"); }
+/* A disable without CM_DISABLE_PERSIST lasts only until the next restart, which the table keeps as a
+   state of its own. */
+uint32_t CM_Disable_DevNode(uint32_t dev_inst, uint32_t flags) { return set_state(dev_inst, flags & CM_DISABLE_PERSIST ? "disabled" : "disabled until restart"); }
 
 uint32_t CM_Enable_DevNode(uint32_t dev_inst, uint32_t flags) { return set_state(dev_inst, "started"); }
