@@ -191,7 +191,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void Startup_Changed(object s, RoutedEventArgs e) { if (loading) return; settings.StartWithWindows = StartupCheck.IsChecked == true; store.SetStartup(settings.StartWithWindows); store.Save(settings); }
     private void Tray_Changed(object s, RoutedEventArgs e) { if (loading) return; settings.MinimizeToTray = TrayCheck.IsChecked == true; store.Save(settings); }
-    private async void Restore_Click(object s, RoutedEventArgs e) { if (Selected is not null) { await RestoreForAsync(Selected); settings.LockDesired = false; store.Save(settings); RefreshDevices(); UpdateUi(); Notify("Defaults restored", "Settings changed by StereoShield were restored."); } }
+    private async void Restore_Click(object s, RoutedEventArgs e) { if (Selected is not null) { try { await RestoreForAsync(Selected); settings.LockDesired = false; store.Save(settings); RefreshDevices(); UpdateUi(); Notify("Defaults restored", "Settings changed by StereoShield were restored."); } catch (Exception ex) { FriendlyError(ex.Message); RefreshDevices(); UpdateUi(); } } }
     private void LogChange(string action, Headset h, string method) => store.Log($"{action} Name=\"{h.DisplayName}\" Address={h.BluetoothAddress} ContainerId={h.ContainerId} InstanceId=\"{h.HfpInstanceId}\" Method=\"{method}\" A2DP=\"{h.A2dpInstanceId}\" A2DPChanged=false");
     private void Notify(string title, string text) { tray.Visible = true; tray.ShowBalloonTip(4000, title, text, WinForms.ToolTipIcon.Info); }
     /// <summary>
