@@ -102,6 +102,9 @@ public partial class MainWindow : Window
         if (h is null) { FriendlyError("Connect and select a compatible Bluetooth headset first."); return; }
         try
         {
+            // The monitor is paused while a change runs, so its ticks start no second helper run
+            // while an elevation prompt or error box is still open.
+            timer.Stop();
             LockButton.IsEnabled = false;
             if (enabled)
             {
@@ -136,6 +139,7 @@ public partial class MainWindow : Window
             UpdateUi();
         }
         catch (Exception ex) { FriendlyError(ex.Message); RefreshDevices(); UpdateUi(); }
+        finally { timer.Start(); }
     }
 
     private async Task RestoreForAsync(Headset h)
