@@ -17,15 +17,15 @@ public sealed class DeviceManager{
  /// </summary>
  public IReadOnlyList<Headset> Discover(){var nodes=Enumerate();var hfps=nodes.Where(IsSafeHfp).ToList();var results=new List<Headset>();foreach(var hfp in hfps){var a2dp=nodes.FirstOrDefault(n=>n.ContainerId==hfp.ContainerId&&IsA2dp(n));var name=hfp.Name.Replace(" Hands-Free","",StringComparison.OrdinalIgnoreCase).Trim();results.Add(new(name,hfp.ContainerId,hfp.Address,hfp.Id,a2dp?.Id,hfp.Enabled,a2dp?.Enabled??false));}return results.GroupBy(x=>(x.ContainerId,x.BluetoothAddress)).Select(g=>g.First()).OrderBy(x=>x.DisplayName).ToList();}
  /// <summary>
- /// A node counts as enabled only if it was located, its status query succeeded, flag 0x08 is set
- /// and its problem code is not 0x16; any failure reads as disabled rather than throwing.
+ /// A node counts as enabled only if it was located, its status query succeeded, DN_STARTED is set
+ /// and its problem code is not CM_PROB_DISABLED; any failure reads as disabled rather than throwing.
  /// </summary>
- public static bool IsEnabled(string id){if(CM_Locate_DevNodeW(out var inst,id,0)!=0)return false;return CM_Get_DevNode_Status(out var status,out var problem,inst,0)==0&&(status&0x08)!=0&&problem!=0x16;}
+ public static bool IsEnabled(string id){if(CM_Locate_DevNodeW(out var inst,id,0)!=CR_SUCCESS)return false;return CM_Get_DevNode_Status(out var status,out var problem,inst,0)==CR_SUCCESS&&(status&DN_STARTED)!=0&&problem!=CM_PROB_DISABLED;}
  /// <summary>
  /// Disable passes CM_DISABLE_PERSIST (0x00000008) while enable passes none. Result 51 is reported
  /// as missing administrator rights, and every other nonzero result gets the generic message.
  /// </summary>
- public static void SetEnabled(string id,bool enabled){var loc=CM_Locate_DevNodeW(out var inst,id,0);if(loc!=0)throw new InvalidOperationException("The headset is not currently available. Power it on and try again. "+Error(loc));var result=enabled?CM_Enable_DevNode(inst,0):CM_Disable_DevNode(inst,CM_DISABLE_PERSIST);if(result is not 0)throw new InvalidOperationException((result==51?"Administrator permission is required. ":"Windows could not change the Hands-Free device. ")+Error(result));}
+ public static void SetEnabled(string id,bool enabled){var loc=CM_Locate_DevNodeW(out var inst,id,0);if(loc!=CR_SUCCESS)throw new InvalidOperationException("The headset is not currently available. Power it on and try again. "+Error(loc));var result=enabled?CM_Enable_DevNode(inst,0):CM_Disable_DevNode(inst,CM_DISABLE_PERSIST);if(result!=CR_SUCCESS)throw new InvalidOperationException((result==51?"Administrator permission is required. ":"Windows could not change the Hands-Free device. ")+Error(result));}
  /// <summary>
  /// Every check must pass before a node is offered for disabling: class, service, inbox driver,
  /// Hands-Free GUID, a non-blank address and the BTHHFENUM id prefix. Loosening any of them widens
@@ -34,11 +34,11 @@ public sealed class DeviceManager{
  private static bool IsSafeHfp(Node n)=>n.Class.Equals("MEDIA",StringComparison.OrdinalIgnoreCase)&&n.Service.Equals("BthHFAud",StringComparison.OrdinalIgnoreCase)&&n.Driver.Contains("microsoft_bluetooth_hfp.inf",StringComparison.OrdinalIgnoreCase)&&n.ServiceGuid.Equals(HfpServiceGuid,StringComparison.OrdinalIgnoreCase)&&!string.IsNullOrWhiteSpace(n.Address)&&n.Id.StartsWith(@"BTHHFENUM\BthHFPAudio\",StringComparison.OrdinalIgnoreCase);
  private static bool IsA2dp(Node n)=>n.Class.Equals("MEDIA",StringComparison.OrdinalIgnoreCase)&&n.Service.Equals("BthA2dp",StringComparison.OrdinalIgnoreCase)&&n.Driver.Contains("microsoft_bluetooth_a2dp",StringComparison.OrdinalIgnoreCase)&&n.ServiceGuid.Equals(A2dpServiceGuid,StringComparison.OrdinalIgnoreCase);
  /// <summary>
- /// Flag 4 requests every device class. A node whose instance id cannot be read is skipped, and the
- /// name falls back from friendly name to name to instance id.
+ /// DIGCF_ALLCLASSES requests every device class. A node whose instance id cannot be read is
+ /// skipped, and the name falls back from friendly name to name to instance id.
  /// </summary>
- private static List<Node> Enumerate(){var set=SetupDiGetClassDevsW(IntPtr.Zero,null,IntPtr.Zero,4);if(set==INVALID_HANDLE_VALUE)return[];var list=new List<Node>();try{for(uint i=0;;i++){var info=new SP_DEVINFO_DATA{cbSize=(uint)Marshal.SizeOf<SP_DEVINFO_DATA>()};if(!SetupDiEnumDeviceInfo(set,i,ref info))break;var sb=new StringBuilder(1024);if(!SetupDiGetDeviceInstanceIdW(set,ref info,sb,1024,out _))continue;list.Add(new(sb.ToString(),Str(set,ref info,FriendlyName)??Str(set,ref info,Name)??sb.ToString(),Str(set,ref info,Class)??"",Str(set,ref info,Service)??"",Str(set,ref info,DriverInfPath)??"",Str(set,ref info,BluetoothAddress),GuidValue(set,ref info,ContainerId),GuidValue(set,ref info,BluetoothServiceGuid).ToString("D"),Status(info.DevInst)));}}finally{SetupDiDestroyDeviceInfoList(set);}return list;}
- private static bool Status(uint dn)=>CM_Get_DevNode_Status(out var s,out var p,dn,0)==0&&(s&0x08)!=0&&p!=0x16;
+ private static List<Node> Enumerate(){var set=SetupDiGetClassDevsW(IntPtr.Zero,null,IntPtr.Zero,DIGCF_ALLCLASSES);if(set==INVALID_HANDLE_VALUE)return[];var list=new List<Node>();try{for(uint i=0;;i++){var info=new SP_DEVINFO_DATA{cbSize=(uint)Marshal.SizeOf<SP_DEVINFO_DATA>()};if(!SetupDiEnumDeviceInfo(set,i,ref info))break;var sb=new StringBuilder(1024);if(!SetupDiGetDeviceInstanceIdW(set,ref info,sb,1024,out _))continue;list.Add(new(sb.ToString(),Str(set,ref info,FriendlyName)??Str(set,ref info,Name)??sb.ToString(),Str(set,ref info,Class)??"",Str(set,ref info,Service)??"",Str(set,ref info,DriverInfPath)??"",Str(set,ref info,BluetoothAddress),GuidValue(set,ref info,ContainerId),GuidValue(set,ref info,BluetoothServiceGuid).ToString("D"),Status(info.DevInst)));}}finally{SetupDiDestroyDeviceInfoList(set);}return list;}
+ private static bool Status(uint dn)=>CM_Get_DevNode_Status(out var s,out var p,dn,0)==CR_SUCCESS&&(s&DN_STARTED)!=0&&p!=CM_PROB_DISABLED;
  /// <summary>
  /// The first call only sizes the buffer. Sizes under 2 or over 65536 bytes are treated as absent,
  /// and trailing NULs are trimmed from the UTF-16 text.
