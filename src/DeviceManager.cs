@@ -43,7 +43,7 @@ public sealed class DeviceManager{
  /// The first call only sizes the buffer. Sizes under 2 or over 65536 bytes are treated as absent,
  /// and trailing NULs are trimmed from the UTF-16 text.
  /// </summary>
- private static string? Str(IntPtr set,ref SP_DEVINFO_DATA d,DEVPROPKEY key){var k=key;SetupDiGetDevicePropertyW(set,ref d,ref k,out _,null,0,out var req,0);if(req is < 2 or > 65536)return null;var buf=new byte[req];k=key;if(!SetupDiGetDevicePropertyW(set,ref d,ref k,out _,buf,req,out _,0))return null;return Encoding.Unicode.GetString(buf).TrimEnd('\0');}
+ private static string? Str(IntPtr set,ref SP_DEVINFO_DATA d,DEVPROPKEY key){SetupDiGetDevicePropertyW(set,ref d,ref key,out _,null,0,out var req,0);if(req is < 2 or > 65536)return null;var buf=new byte[req];if(!SetupDiGetDevicePropertyW(set,ref d,ref key,out _,buf,req,out _,0))return null;return Encoding.Unicode.GetString(buf).TrimEnd('\0');}
  private static Guid GuidValue(IntPtr set,ref SP_DEVINFO_DATA d,DEVPROPKEY key){var buf=new byte[16];return SetupDiGetDevicePropertyW(set,ref d,ref key,out _,buf,16,out _,0)?new Guid(buf):Guid.Empty;}
  private sealed record Node(string Id,string Name,string Class,string Service,string Driver,string? Address,Guid ContainerId,string ServiceGuid,bool Enabled);
 }
