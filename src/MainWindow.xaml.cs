@@ -168,7 +168,6 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task MonitorAsync()
     {
-        _ = Selected?.HfpInstanceId;
         RefreshDevices();
         UpdateUi();
         Headset? h = Selected;
